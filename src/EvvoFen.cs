@@ -381,6 +381,7 @@ namespace EvvoFen
 				System.Diagnostics.Trace.Flush();
 				using (ZipFile zip = new ZipFile())
 				{
+					zip.Encryption = EncryptionAlgorithm.WinZipAes256;
 					zip.Password = password;
 					totalSize = 0;
 					currentSize = 0;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using DaltavoCommonSettings;
+using Ionic.Zip;
 using Xunit;
 
 namespace EvvoFen.Tests
@@ -172,6 +173,8 @@ namespace EvvoFen.Tests
 			String zip = Backup();
 			Assert.True(new FileInfo(zip).Length > 0);
 			Assert.Equal(100, remote.getArchiveProgress());
+			using (ZipFile read = ZipFile.Read(zip))
+				Assert.All(read.Where(e => !e.IsDirectory), e => Assert.Equal(EncryptionAlgorithm.WinZipAes256, e.Encryption));
 		}
 
 		[Fact]
