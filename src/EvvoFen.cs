@@ -129,19 +129,22 @@ namespace EvvoFen
 
 			try
 			{
-				MailMessage mail = new MailMessage();
-				string[] lstEmailAddresses = EmailAddresses.Split(';');
-				foreach (var addr in lstEmailAddresses)
-					mail.To.Add(addr);
-				mail.Subject = EmailSubject;
-				mail.From = new MailAddress(FromAddress);
-				mail.Body = EmailBody;
-				mail.Attachments.Add(new System.Net.Mail.Attachment(filePath));
+				using (MailMessage mail = new MailMessage())
+				using (mail.Attachments)
+				{
+					string[] lstEmailAddresses = EmailAddresses.Split(';');
+					foreach (var addr in lstEmailAddresses)
+						mail.To.Add(addr);
+					mail.Subject = EmailSubject;
+					mail.From = new MailAddress(FromAddress);
+					mail.Body = EmailBody;
+					mail.Attachments.Add(new System.Net.Mail.Attachment(filePath));
 
-				SmtpClient SmtpServer1 = new SmtpClient(SmtpServer);
-				SmtpServer1.Port = PortNo;
-				SmtpServer1.Credentials = new System.Net.NetworkCredential(UserName, Password);
-				SmtpServer1.Send(mail);
+					SmtpClient SmtpServer1 = new SmtpClient(SmtpServer);
+					SmtpServer1.Port = PortNo;
+					SmtpServer1.Credentials = new System.Net.NetworkCredential(UserName, Password);
+					SmtpServer1.Send(mail);
+				}
 
 				string[] files = Directory.GetFiles(Path.GetDirectoryName(filePath));
 				foreach (var sfile in files)

@@ -134,6 +134,9 @@ namespace EvvoFen.Tests
 				Assert.Contains("service.pdf", message);
 				Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(doc)));
 				Assert.Equal(-1, remote.EmailServcieDoc(Make("mail/again.pdf", 10), "", "back@example.test", "127.0.0.1", "", "", port, "s", "b").Result);
+				String unsent = Make("mail/unsent.pdf", 10);
+				Assert.Equal(-1, remote.EmailServcieDoc(unsent, "one@example.test", "back@example.test", "127.0.0.1", "", "", BackEnd.FreePort(), "s", "b").Result);
+				Assert.Equal(0, remote.SendFileByPieces(new byte[1], unsent, true).Result);
 			}
 			finally
 			{
