@@ -401,7 +401,7 @@ namespace EvvoFen
 								zip.AddDirectory(dirInfo, dbnames[i] + "\\Files");
 								totalSize += GetDirectorySize(dirInfo);
 							}
-							catch { }
+							catch (DirectoryNotFoundException) { }
 						}
 						else
 						{
