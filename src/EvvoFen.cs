@@ -38,8 +38,8 @@ namespace EvvoFen
 					bw = new System.IO.BinaryWriter(System.IO.File.Open(filePath, System.IO.FileMode.Create));
 				else
 					bw = new System.IO.BinaryWriter(System.IO.File.Open(filePath, System.IO.FileMode.Append));
-				bw.Write(file);
-				bw.Close();
+				using (bw)
+					bw.Write(file);
 
 				FunctionResult.Result = 0;
 				if (firsttime)
@@ -247,7 +247,7 @@ namespace EvvoFen
 			RemLongStruct FunctionResult = new RemLongStruct();
 			try
 			{
-				FileStream fs = File.Open(filePath, FileMode.Open);
+				FileStream fs = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 				FunctionResult.Answer = fs.Length;
 				FunctionResult.BaseStruct.Result = 0;
 				fs.Close();
