@@ -204,8 +204,8 @@ namespace EvvoFen
 						currentSize = 0;
 						currentSizeComplete = 0;
 						archiveProgress = 0;
-						System.IO.FileInfo fileInfo = new System.IO.FileInfo(srcFile);
-						totalSize = fileInfo.Length;
+						foreach (ZipEntry entry in zip)
+							totalSize += entry.UncompressedSize;
 						zip.ExtractProgress += new EventHandler<ExtractProgressEventArgs>(zip_ExtractProgress);
 						if (Password != "")
 							zip.Password = Password;
@@ -231,6 +231,9 @@ namespace EvvoFen
 				case ZipProgressEventType.Extracting_EntryBytesWritten:
 					currentSizeComplete = e.BytesTransferred;
 					archiveProgress = (Convert.ToInt32((currentSize + currentSizeComplete) * 100 / totalSize));
+					break;
+				case ZipProgressEventType.Extracting_AfterExtractEntry:
+					currentSize += e.CurrentEntry.UncompressedSize;
 					break;
 				case ZipProgressEventType.Extracting_AfterExtractAll:
 					archiveProgress = (100);
@@ -357,6 +360,7 @@ namespace EvvoFen
 			{
 				case ZipProgressEventType.Saving_AfterWriteEntry:
 					currentSize += currentSizeComplete;
+					currentSizeComplete = 0;
 					break;
 				case ZipProgressEventType.Saving_Completed:
 					archiveProgress = (100);
