@@ -265,25 +265,21 @@ namespace EvvoFen
 			return FunctionResult;
 		}
 	
-		private long GetDirectorySize(string p)
+		private long GetDirectorySize(string folder)
 		{
-			// 1.
 			// Get array of all file names.
-			string[] a = Directory.GetFiles(p, "*.*", SearchOption.AllDirectories);
+			string[] files = Directory.GetFiles(folder, "*.*", SearchOption.AllDirectories);
 
-			// 2.
 			// Calculate total bytes of all files in a loop.
-			long b = 0;
-			foreach (string name in a)
+			long size = 0;
+			foreach (string name in files)
 			{
-				// 3.
 				// Use FileInfo to get length of each file.
 				FileInfo info = new FileInfo(name);
-				b += info.Length;
+				size += info.Length;
 			}
-			// 4.
 			// Return total size
-			return b;
+			return size;
 		}
 
 		public RemLongStruct GetUploadFolderSize(String folder)
