@@ -363,7 +363,7 @@ namespace EvvoFen
 					break;
 				case ZipProgressEventType.Saving_EntryBytesRead:
 					currentSizeComplete = e.BytesTransferred;
-					archiveProgress = (Convert.ToInt32((currentSize + currentSizeComplete) * 100 / totalSize)); ;
+					archiveProgress = (Convert.ToInt32((currentSize + currentSizeComplete) * 100 / totalSize));
 					break;
 				case ZipProgressEventType.Saving_Started:
 					archiveProgress = (0);
@@ -396,10 +396,10 @@ namespace EvvoFen
 						if (filenames[i].Contains("$uplDir"))
 						{
 							try {
-								var files = filenames[i].Split('$');
-								var dirInfo = files[0].TrimEnd('\\');
-								zip.AddDirectory(dirInfo, dbnames[i] + "\\Files");
-								totalSize += GetDirectorySize(dirInfo);
+								var parts = filenames[i].Split('$');
+								var uploadFolder = parts[0].TrimEnd('\\');
+								zip.AddDirectory(uploadFolder, dbnames[i] + "\\Files");
+								totalSize += GetDirectorySize(uploadFolder);
 							}
 							catch (DirectoryNotFoundException) { }
 						}
@@ -426,7 +426,7 @@ namespace EvvoFen
 					if (!filenames[i].Contains("$uplDir"))
 						File.Delete(filenames[i]);
 
-				FunctionResult.UserMessage = (String)tempfile;
+				FunctionResult.UserMessage = tempfile;
 			}
 			catch (Exception e)
 			{
