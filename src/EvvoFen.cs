@@ -230,16 +230,16 @@ namespace EvvoFen
 			{
 				case ZipProgressEventType.Extracting_EntryBytesWritten:
 					currentSizeComplete = e.BytesTransferred;
-					archiveProgress = (Convert.ToInt32((currentSize + currentSizeComplete) * 100 / totalSize));
+					archiveProgress = Convert.ToInt32((currentSize + currentSizeComplete) * 100 / totalSize);
 					break;
 				case ZipProgressEventType.Extracting_AfterExtractEntry:
 					currentSize += e.CurrentEntry.UncompressedSize;
 					break;
 				case ZipProgressEventType.Extracting_AfterExtractAll:
-					archiveProgress = (100);
+					archiveProgress = 100;
 					break;
 				case ZipProgressEventType.Extracting_BeforeExtractAll:
-					archiveProgress = (0);
+					archiveProgress = 0;
 					break;
 			}
 
@@ -359,14 +359,14 @@ namespace EvvoFen
 					currentSizeComplete = 0;
 					break;
 				case ZipProgressEventType.Saving_Completed:
-					archiveProgress = (100);
+					archiveProgress = 100;
 					break;
 				case ZipProgressEventType.Saving_EntryBytesRead:
 					currentSizeComplete = e.BytesTransferred;
-					archiveProgress = (Convert.ToInt32((currentSize + currentSizeComplete) * 100 / totalSize));
+					archiveProgress = Convert.ToInt32((currentSize + currentSizeComplete) * 100 / totalSize);
 					break;
 				case ZipProgressEventType.Saving_Started:
-					archiveProgress = (0);
+					archiveProgress = 0;
 					break;
 				case ZipProgressEventType.Saving_BeforeWriteEntry:
 					break;
