@@ -132,18 +132,17 @@ namespace EvvoFen
 				using (MailMessage mail = new MailMessage())
 				using (mail.Attachments)
 				{
-					string[] lstEmailAddresses = EmailAddresses.Split(';');
-					foreach (var addr in lstEmailAddresses)
+					foreach (var addr in EmailAddresses.Split(';'))
 						mail.To.Add(addr);
 					mail.Subject = EmailSubject;
 					mail.From = new MailAddress(FromAddress);
 					mail.Body = EmailBody;
 					mail.Attachments.Add(new System.Net.Mail.Attachment(filePath));
 
-					SmtpClient SmtpServer1 = new SmtpClient(SmtpServer);
-					SmtpServer1.Port = PortNo;
-					SmtpServer1.Credentials = new System.Net.NetworkCredential(UserName, Password);
-					SmtpServer1.Send(mail);
+					SmtpClient smtpClient = new SmtpClient(SmtpServer);
+					smtpClient.Port = PortNo;
+					smtpClient.Credentials = new System.Net.NetworkCredential(UserName, Password);
+					smtpClient.Send(mail);
 				}
 
 				string[] files = Directory.GetFiles(Path.GetDirectoryName(filePath));
@@ -312,10 +311,8 @@ namespace EvvoFen
 				System.IO.FileStream fs = System.IO.File.OpenRead(filePath);
 
 				byte[] filebytes = new byte[65536];
-				int totalBytestoRead = 0;
-				Int64 count = 65536L * (counter - 1);
-				fs.Seek(count, SeekOrigin.Begin);
-				totalBytestoRead = fs.Read(filebytes, 0, filebytes.Length);
+				fs.Seek(65536L * (counter - 1), SeekOrigin.Begin);
+				int totalBytestoRead = fs.Read(filebytes, 0, filebytes.Length);
 				MemoryStream ms = new MemoryStream();
 				ms.Write(filebytes, 0, totalBytestoRead);
 				FunctionResult.Answer = ms.ToArray();
